@@ -134,6 +134,7 @@ namespace Update
             {
                 xmldoc2.Load(path);
                 strUrl = xmldoc2.DocumentElement.FirstChild.InnerText;
+                if (xmldoc2.DocumentElement["SqlServerConn"] != null) strSqlServerConn = xmldoc2.DocumentElement["SqlServerConn"].InnerText;
             }
             catch (Exception)
             {
@@ -219,6 +220,7 @@ namespace Update
                 }
             }
 
+            ReadProxyInfo();
             WebClient wc = new WebClient();
             if (strProxyServer != "")
             {
@@ -274,6 +276,7 @@ namespace Update
                 localhostdoc.InnerXml = "<?xml version=\"1.0\" encoding=\"gb2312\"?><root ID=\"0\"></root>";
             }
 
+            databaseupdateds = ReadDataBaseUpdateInfoForSqlServerDataSet(out strErrorMsg);
             dt = new DataTable();
             dt.Columns.Add("Path", typeof(System.String));
             dt.Columns.Add("FileName", typeof(System.String));
@@ -338,7 +341,7 @@ namespace Update
                     dr["IsSqlFile"] = ((string)dr["FileName"]).ToLower().EndsWith(".sql.txt");
                     if (((string)dr["FileName"]).ToLower().EndsWith(".sql.txt"))
                     {
-                        jj = -1;
+                        jj = -2;
                         for (int i = 0; i < dt.Rows.Count; i++)
                         {
                             if (!((string)dt.Rows[i]["FileName"]).ToLower().EndsWith(".sql.txt"))
@@ -356,7 +359,7 @@ namespace Update
                                 jj = i;
                             }
                         }
-                        if (jj == -1)
+                        if (jj == -2)
                         {
                             dt.Rows.Add(dr);
                         }
@@ -1180,6 +1183,19 @@ namespace Update
 
             try
             {
+                if (strDataBaseUpdateType == "1")
+                {
+                    conn = new OleDbConnection(strAccessConn);
+                    adapter = new OleDbDataAdapter(strSql, (OleDbConnection)conn);
+                }
+                else if (strDataBaseUpdateType == "2")
+                {
+                    conn = new SqlConnection(strSqlServerConn);
+                    adapter = new SqlDataAdapter(strSql, (SqlConnection)conn);
+                }
+                conn.Open();
+                ds = new DataSet();
+                adapter.Fill(ds);
                 return ds;
             }
             catch (Exception ex)
@@ -1211,7 +1227,63 @@ namespace Update
         private bool InsertDataBaseUpdateSqlForSqlServer(string strFileName, out string strErrMsg)
         {
             strErrMsg = "";
-            return true;
+            string strContext = ReadSqlFileContent(strFileName, out strErrMsg);
+            if (strContext == null) return false;
+            if (strContext.Trim() == "")
+            {
+                strErrMsg = string.Format("数据库更新脚本文件：{0} 内容为空！", strFileName);
+            }
+            //将字符串转换为字符串数组
+            string[] arrCntext = strContext.Split(';');
+
+            SqlConnection conn = null;
+            SqlTransaction trans = null;
+            SqlCommand comand = null;
+            try
+            {
+                conn = new SqlConnection(strSqlServerConn);
+                conn.Open();
+                trans = conn.BeginTransaction();
+                comand = new SqlCommand();
+                comand.Connection = conn;
+                comand.Transaction = trans;
+                foreach (string strT in arrCntext)
+                {
+                    if (strT.Trim() == "")
+                    {
+                        continue;
+                    }
+                    comand.CommandText = strT;
+                    comand.ExecuteNonQuery();
+                }
+                comand.CommandText =
+                    "if not exists(select ID from tbDataBaseManage where SqlFileName=@SqlFileName) insert into tbDataBaseManage(SqlFileName) values(@SqlFileName)";
+                comand.Parameters.AddWithValue("@SqlFileName", strFileName);
+                comand.ExecuteNonQuery();
+                trans.Commit();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                if (trans != null)
+                    trans.Rollback();
+                strErrMsg = ex.Message;
+                return false;
+            }
+            finally
+            {
+                if (trans != null) trans.Dispose();
+                if (comand != null) comand.Dispose();
+                if (conn != null)
+                {
+                    if (conn.State == ConnectionState.Open) conn.Close();
+                    conn.Dispose();
+                }
+
+                conn = null;
+                trans = null;
+                comand = null;
+            }
         }
 
         private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -1295,7 +1367,7 @@ namespace Update
             FileStream fileToCom = null;
             try
             {
-                outStream = new GZipOutputStream(File.Create(sourceFile + ".gz "));
+                outStream = new GZipOutputStream(File.Create(sourceFile + ".gz"));
                 fileToCom = File.OpenRead(sourceFile);
                 byte[] buffer = new byte[fileToCom.Length];
                 fileToCom.Read(buffer, 0, (int)fileToCom.Length);
