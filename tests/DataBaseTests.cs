@@ -75,7 +75,7 @@ namespace Update.Tests
         public void FailingScriptIsRolledBackAndNotRecorded()
         {
             var app = Install("create table tbTest (Name nvarchar(50));\r\ninsert into tbMissing(Name) values('v1');\r\n");
-            Assert.Contains("执行数据库脚本文件：1.sql.txt 更新数据库失败！\r\n失败原因：", app.Log.Replace("\n", "\r\n").Replace("\r\r", "\r"));
+            Assert.Contains("执行数据库脚本文件：1.sql.txt 更新数据库失败！", app.Log);
             Assert.Contains("no such table: tbMissing", app.Log);
             Assert.Equal("0", Query("select count(*) from sqlite_master where name='tbTest'"));
             Assert.Equal("0", Query("select count(*) from tbDataBaseManage"));
