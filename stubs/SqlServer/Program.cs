@@ -134,19 +134,10 @@ class Session
         {
             string name = Encoding.Unicode.GetString(msg, p + 1, msg[p] * 2);
             p += 1 + msg[p] * 2 + 1;
-            object value;
-            if (msg[p] == 0xE7) // nvarchar：最大长度、排序规则、长度、UTF-16LE
-            {
-                int len = BitConverter.ToUInt16(msg, p + 8);
-                value = len == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(msg, p + 10, len);
-                p += 10 + (len == 0xFFFF ? 0 : len);
-            }
-            else // INTN：最大长度、长度、值
-            {
-                int len = msg[p + 2];
-                value = len == 0 ? DBNull.Value : len == 4 ? BitConverter.ToInt32(msg, p + 3) : BitConverter.ToInt64(msg, p + 3);
-                p += 3 + len;
-            }
+            // nvarchar：类型 E7、最大长度、排序规则、长度、UTF-16LE
+            int len = BitConverter.ToUInt16(msg, p + 8);
+            object value = len == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(msg, p + 10, len);
+            p += 10 + (len == 0xFFFF ? 0 : len);
             if (n == 0) sql = (string)value;
             else if (n > 1) pars.Add((name, value));
         }
