@@ -636,7 +636,12 @@ namespace Update
                         if (IsWithZip)
                         {
                             SetDownLoadLog("\r\n" + string.Format("正在解压缩文件：{0}......", strFileName));
-                            DeCompressFile(strLocalPath + strFileName);
+                            if (!DeCompressFile(strLocalPath + strFileName))
+                            {
+                                lstFile.Add(strFileName);
+                                SetDownLoadLog("\r\n" + string.Format("文件：{0} 解压缩失败！", strFileName));
+                                continue;
+                            }
                             SetDownLoadLog("\r\n" + string.Format("文件：{0} 解压缩完成", strFileName));
 
                             if (File.Exists(strLocalPath + fileZiplName))
@@ -1049,7 +1054,7 @@ namespace Update
 
             try
             {
-                conn = new SqlConnection(strAccessConn);
+                conn = new SqlConnection(strSqlServerConn);
                 conn.Open();
                 comand = new SqlCommand("select * from tbP2pProxyServer", conn);
                 dr = comand.ExecuteReader();
@@ -1106,6 +1111,7 @@ namespace Update
             if (strContext.Trim() == "")
             {
                 strErrMsg = string.Format("数据库更新脚本文件：{0} 内容为空！", strFileName);
+                return false;
             }
             //将字符串转换为字符串数组
             string[] arrCntext = strContext.Split(';');
@@ -1130,11 +1136,13 @@ namespace Update
                     comand.CommandText = strT;
                     comand.ExecuteNonQuery();
                 }
-                comand.CommandText =
-                    "if not exists(select ID from tbDataBaseManage where SqlFileName=?) insert into tbDataBaseManage(SqlFileName) values(?)";
+                comand.CommandText = "select count(ID) from tbDataBaseManage where SqlFileName=?";
                 comand.Parameters.AddWithValue("@SqlFileName1", strFileName);
-                comand.Parameters.AddWithValue("@SqlFileName2", strFileName);
-                comand.ExecuteNonQuery();
+                if (Convert.ToInt32(comand.ExecuteScalar()) == 0)
+                {
+                    comand.CommandText = "insert into tbDataBaseManage(SqlFileName) values(?)";
+                    comand.ExecuteNonQuery();
+                }
                 trans.Commit();
                 return true;
             }
@@ -1232,6 +1240,7 @@ namespace Update
             if (strContext.Trim() == "")
             {
                 strErrMsg = string.Format("数据库更新脚本文件：{0} 内容为空！", strFileName);
+                return false;
             }
             //将字符串转换为字符串数组
             string[] arrCntext = strContext.Split(';');
@@ -1302,6 +1311,7 @@ namespace Update
             strErrMsg = "";
             long startPosition = 0; // 上次下载的文件起始位置
             FileStream writeStream = null;
+            Stream netStream = null;
 
             if (File.Exists(strFileName))
             {
@@ -1327,7 +1337,7 @@ namespace Update
                 if (startPosition > 0)
                     request.AddRange((int)startPosition); // 设置Range值
 
-                Stream netStream = request.GetResponse().GetResponseStream();
+                netStream = request.GetResponse().GetResponseStream();
                 // 定义一个字节数据
                 Byte[] btContent = new byte[512];
                 int intSize = 0;
@@ -1348,6 +1358,7 @@ namespace Update
             }
             catch (Exception ex)
             {
+                if (netStream != null) netStream.Close();
                 writeStream.Flush();
                 writeStream.Close();
                 strErrMsg = ex.Message;

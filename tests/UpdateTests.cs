@@ -65,7 +65,8 @@ namespace Update.Tests
             server.Write("sub/b.txt", "B2");
             using (var gz = new GZipStream(File.Create(Path.Combine(server.Root, "c.txt.gz")), CompressionMode.Compress))
                 gz.Write(new byte[] { (byte)'C', (byte)'2' }, 0, 2);
-            server.Write("version.xml", Versions(Entry("a.txt", "", "1.1"), Entry("b.txt", "sub", "1"), Entry("c.txt.gz", "", "1"), Entry("d.txt", "", "3")));
+            server.Write("e.txt.gz", "not gzip");
+            server.Write("version.xml", Versions(Entry("a.txt", "", "1.1"), Entry("b.txt", "sub", "1"), Entry("c.txt.gz", "", "1"), Entry("d.txt", "", "3"), Entry("e.txt.gz", "", "1")));
             using var app = new TestApp();
             app.Write("version.xml", Versions(Entry("a.txt", "", "1.0"), Entry("d.txt", "", "2")));
             Directory.CreateDirectory(Path.Combine(app.Dir, "sub"));
@@ -81,10 +82,13 @@ namespace Update.Tests
             Assert.Equal("C2", File.ReadAllText(Path.Combine(app.Dir, "c.txt")));
             Assert.True(File.Exists(Path.Combine(app.Dir, "c.txt.gz")));
             Assert.False(File.Exists(Path.Combine(app.Dir, "d.txt")));
+            Assert.Contains("文件：e.txt.gz 解压缩失败！", app.Log);
+            Assert.False(File.Exists(Path.Combine(app.Dir, "e.txt")));
             var doc = new XmlDocument();
             doc.Load(Path.Combine(app.Dir, "version.xml"));
             Assert.Equal("1.1", doc.SelectSingleNode("/root/File[@Name='a.txt']/@Ver").Value);
             Assert.Equal("2", doc.SelectSingleNode("/root/File[@Name='d.txt']/@Ver").Value);
+            Assert.Null(doc.SelectSingleNode("/root/File[@Name='e.txt.gz']"));
 
             var rpi = Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _)).Select(d =>
             {
