@@ -120,7 +120,7 @@ namespace Update
         /// <returns></returns>
         private bool OpenXmlFile()
         {
-            XmlDocument xmldoc2 = null;
+            XmlDocument xmldoc = null;
             string path = strApplicationPath + "\\newupdate.xml";
             if (!File.Exists(path))
             {
@@ -129,12 +129,12 @@ namespace Update
                 return false;
             }
 
-            xmldoc2 = new XmlDocument();
+            xmldoc = new XmlDocument();
             try
             {
-                xmldoc2.Load(path);
-                strUrl = xmldoc2.DocumentElement.FirstChild.InnerText;
-                if (xmldoc2.DocumentElement["SqlServerConn"] != null) strSqlServerConn = xmldoc2.DocumentElement["SqlServerConn"].InnerText;
+                xmldoc.Load(path);
+                strUrl = xmldoc.DocumentElement.FirstChild.InnerText;
+                if (xmldoc.DocumentElement["SqlServerConn"] != null) strSqlServerConn = xmldoc.DocumentElement["SqlServerConn"].InnerText;
             }
             catch (Exception)
             {
@@ -246,10 +246,10 @@ namespace Update
             }
 
             //打开下载的文件进行查询
-            XmlDocument xmliptable = new XmlDocument();
+            XmlDocument serverdoc = new XmlDocument();
             try
             {
-                xmliptable.Load(strLocalPath + "version.xml");
+                serverdoc.Load(strLocalPath + "version.xml");
             }
             catch (Exception)
             {
@@ -289,7 +289,7 @@ namespace Update
             string mmsg = "";
             int ii = 0;
             int jj = 0;
-            foreach (XmlNode xmlnode in xmliptable.DocumentElement.ChildNodes)
+            foreach (XmlNode xmlnode in serverdoc.DocumentElement.ChildNodes)
             {
                 IsNeedDown = false;
                 //是数据库文件
