@@ -1341,11 +1341,11 @@ namespace Update
                 // 定义一个字节数据
                 Byte[] btContent = new byte[512];
                 int intSize = 0;
-                intSize = netStream.Read(btContent, 0, 512);
+                intSize = netStream.Read(btContent, 0, btContent.Length);
                 while (intSize > 0)
                 {
                     writeStream.Write(btContent, 0, intSize);
-                    intSize = netStream.Read(btContent, 0, 512);
+                    intSize = netStream.Read(btContent, 0, btContent.Length);
                 }
                 writeStream.Flush();
                 writeStream.Close();
