@@ -1137,7 +1137,7 @@ namespace Update
                     comand.ExecuteNonQuery();
                 }
                 comand.CommandText = "select count(ID) from tbDataBaseManage where SqlFileName=?";
-                comand.Parameters.AddWithValue("@SqlFileName1", strFileName);
+                comand.Parameters.AddWithValue("@SqlFileName", strFileName);
                 if (Convert.ToInt32(comand.ExecuteScalar()) == 0)
                 {
                     comand.CommandText = "insert into tbDataBaseManage(SqlFileName) values(?)";
